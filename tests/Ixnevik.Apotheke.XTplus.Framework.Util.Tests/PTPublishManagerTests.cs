@@ -188,6 +188,14 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         }
 
         [Fact]
+        public void DownloadAndInstallInitially_AsksLastUrlWhenOthersFail()
+        {
+            MakeRepository("1.0", new byte[] { 1 });
+
+            Assert.Throws<CryptographicException>(() => DownloadAndInstallInitially(Location(MissingRepoUrl, RepoUrl), _logger, (p, s) => { }, d => { }));
+        }
+
+        [Fact]
         public void DownloadAndInstallInitially_WithoutUpdateUrl_Throws()
         {
             var ex = Assert.Throws<Exception>(() => DownloadAndInstallInitially(Location(), _logger, (p, s) => { }, d => { }));
@@ -207,6 +215,14 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
             Assert.Equal(descriptor.RawData, File.ReadAllBytes(InstalledFile("1.2.0", PUBLISH_DESCRIPTOR_FILENAME)));
             Assert.Equal(100, _progress);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(RepositoryBasePath4AppID(_appID, "default"), "Demo App.exe")));
+        }
+
+        [Fact]
+        public void Download_FromDescriptorUrlAfterFailingUpdateUrl()
+        {
+            Download(MakeRepository("1.0", new byte[] { 5 }), Location(MissingRepoUrl), Context(), true);
+
+            Assert.Equal(new byte[] { 5 }, File.ReadAllBytes(InstalledFile("1.0", "app.exe")));
         }
 
         [Fact]

@@ -219,7 +219,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
                     break;
                 }
                 //Keine rechtzeitige Antwort von irgendeiner der URL... => wir wollen auch die zweite erfahren.
-                if (sw.Elapsed > TimeSpan.FromSeconds(1.5) && alternative != null)
+                if ((sw.Elapsed > TimeSpan.FromSeconds(1.5) || !notCompleted.Any()) && alternative != null)
                 {
                     var innerAlternative = alternative;
                     tasks.Add(Task.Factory.StartNew(() =>  TryDownloadOneDescriptor(innerAlternative, logger)));
@@ -443,6 +443,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
                         var fileName = Path.Combine(installdir, file.Name);
 
                         var realSize = DownloadAndExtractFile(url, fileName, file.Hash, file.Size, rootDirectory4DownloadOptimization, status);
+                        lastURLError = null;
 
                         Interlocked.Add(ref realDownloadSize, realSize);
                         Interlocked.Add(ref downloadedBytes, file.Size);
