@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
-using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -226,12 +225,14 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         }
 
         [Fact]
-        public void Download_OverHttp()
+        public void DescriptorAndZip_OverHttp()
         {
             var descriptor = MakeRepository("1.0", new byte[] { 4 });
             descriptor.DownloadUrl = new string[0];
+            var location = Location(ServeRepository());
 
-            Download(descriptor, Location(ServeRepository()), Context(), true);
+            Assert.Throws<CryptographicException>(() => DownloadAndInstallInitially(location, _logger, (p, s) => { }, d => { }));
+            Download(descriptor, location, Context(), true);
 
             Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(InstalledFile("1.0", "app.exe")));
         }
