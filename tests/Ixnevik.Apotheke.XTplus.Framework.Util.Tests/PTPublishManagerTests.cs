@@ -49,6 +49,8 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
 
         private DownloadContext Context() => new DownloadContext(_logger.LogInfo, _logger.LogError, (p, s) => _progress = p);
 
+        private void InstallInitially(PTPublishLocation location) => DownloadAndInstallInitially(location, _logger, (p, s) => { }, d => { });
+
         private string InstalledFile(string version, string name) => Path.Combine(RepositoryBasePath4AppID(_appID, PUBLISH_DEFAULT_APPINSTANCE, new Version(version)), name);
 
         /// <summary>
@@ -156,7 +158,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         {
             MakeRepository("1.0", new byte[] { 1 });
 
-            Assert.Throws<CryptographicException>(() => DownloadAndInstallInitially(Location(RepoUrl), _logger, (p, s) => { }, d => { }));
+            Assert.Throws<CryptographicException>(() => InstallInitially(Location(RepoUrl)));
         }
 
         [Fact]
@@ -181,7 +183,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
             document.DocumentElement.AppendChild(document.ImportNode(signedXml.GetXml(), true));
             document.Save(Path.Combine(_repo, PUBLISH_DESCRIPTOR_FILENAME));
 
-            var ex = Assert.Throws<CryptographicException>(() => DownloadAndInstallInitially(Location(RepoUrl), _logger, (p, s) => { }, d => { }));
+            var ex = Assert.Throws<CryptographicException>(() => InstallInitially(Location(RepoUrl)));
 
             Assert.Equal("Ungültiges Zertifikat für PTUpdate", ex.Message);
         }
@@ -191,13 +193,13 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         {
             MakeRepository("1.0", new byte[] { 1 });
 
-            Assert.Throws<CryptographicException>(() => DownloadAndInstallInitially(Location(MissingRepoUrl, RepoUrl), _logger, (p, s) => { }, d => { }));
+            Assert.Throws<CryptographicException>(() => InstallInitially(Location(MissingRepoUrl, RepoUrl)));
         }
 
         [Fact]
         public void DownloadAndInstallInitially_WithoutUpdateUrl_Throws()
         {
-            var ex = Assert.Throws<Exception>(() => DownloadAndInstallInitially(Location(), _logger, (p, s) => { }, d => { }));
+            var ex = Assert.Throws<Exception>(() => InstallInitially(Location()));
 
             Assert.StartsWith("Fehler: Konnte _publishdescriptor.xml nicht von", ex.Message);
         }
@@ -231,7 +233,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
             descriptor.DownloadUrl = new string[0];
             var location = Location(ServeRepository());
 
-            Assert.Throws<CryptographicException>(() => DownloadAndInstallInitially(location, _logger, (p, s) => { }, d => { }));
+            Assert.Throws<CryptographicException>(() => InstallInitially(location));
             Download(descriptor, location, Context(), true);
 
             Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(InstalledFile("1.0", "app.exe")));
