@@ -56,13 +56,13 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         /// <summary>
         /// Legt im Repository &lt;repo&gt;/&lt;version&gt;/app.zip mit app.exe an und schreibt einen unsignierten &lt;repo&gt;/_publishdescriptor.xml.
         /// </summary>
-        private PTPublishDescriptor MakeRepository(string version, byte[] appExe, string arguments = "")
+        private PTPublishDescriptor MakeRepository(string version, byte[] appExe, string arguments = "", string appExeEntry = "app.exe")
         {
             var zipName = Path.Combine(_repo, version, "app.zip");
             Directory.CreateDirectory(Path.GetDirectoryName(zipName));
             using (var zip = ZipFile.Open(zipName, ZipArchiveMode.Create))
             {
-                using (var entry = zip.CreateEntry("app.exe").Open())
+                using (var entry = zip.CreateEntry(appExeEntry).Open())
                     entry.Write(appExe, 0, appExe.Length);
                 using (var entry = new StreamWriter(zip.CreateEntry("data/readme.txt").Open()))
                     entry.Write("hallo");
@@ -240,7 +240,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         }
 
         [Fact]
-        public void Download_WrongHash_Throws()
+        public void Download_WrongHashOrEntryOutsideVersionFolder_Throws()
         {
             var descriptor = MakeRepository("1.0", new byte[] { 1 });
             descriptor.ZipFiles[0].Hash = Convert.ToBase64String(new byte[32]);
@@ -248,6 +248,13 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
             var ex = Assert.Throws<Exception>(() => Download(descriptor, Location(), Context(), true));
 
             Assert.Equal("Fehler beim Download app.zip", ex.Message);
+
+            descriptor = MakeRepository("2.0", new byte[] { 1 }, "", "../app.exe");
+
+            ex = Assert.Throws<Exception>(() => Download(descriptor, Location(), Context(), true));
+
+            Assert.Equal("Fehler beim Download app.zip", ex.Message);
+            Assert.False(File.Exists(Path.Combine(RepositoryBasePath4AppID(_appID, "default"), "app.exe")));
         }
 
         [Fact]

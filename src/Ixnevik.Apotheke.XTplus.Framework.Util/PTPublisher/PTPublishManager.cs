@@ -251,6 +251,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
             else
             {
                 logger.LogInfo("The XML signature is not valid.");
+                throw new CryptographicException("The XML signature is not valid.");
             }
 
 
@@ -562,6 +563,10 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     var newName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fileInfo.FullName), entry.FullName));
+                    if (!newName.StartsWith(Path.GetDirectoryName(fileInfo.FullName) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new IOException("Eintrag " + entry.FullName + " liegt außerhalb von " + Path.GetDirectoryName(fileInfo.FullName));
+                    }
                     if (Path.GetFileName(newName).Length == 0)
                     {
                         //Ordner ist nichts zu tun aber anlegen falls nicht vorhanden
