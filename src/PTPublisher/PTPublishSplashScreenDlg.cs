@@ -75,10 +75,11 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 		}
 
 		public static void Stop() {
-			if (_splashDialog != null) {
-				_splashDialog.Invoke((MethodInvoker)delegate {
-					_splashDialog.DialogResult = DialogResult.OK;
-					_splashDialog.Close();
+			var splashDialog = _splashDialog;
+			if (splashDialog != null && splashDialog.IsHandleCreated) {
+				splashDialog.Invoke((MethodInvoker)delegate {
+					splashDialog.DialogResult = DialogResult.OK;
+					splashDialog.Close();
 					_splashDialog = null;
 				});
 			}
@@ -107,7 +108,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 				var iconHandle = ExtractAssociatedIcon(IntPtr.Zero, sb, out ushort _);
 				if (iconHandle != IntPtr.Zero) {
 					using (var icon = Icon.FromHandle(iconHandle)) {
-						return icon;
+						return (Icon)icon.Clone();
 					}
 				}
 			} catch {

@@ -15,6 +15,12 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         public void StartShowsProductAndStopCloses()
         {
             PTPublishSplashScreenDlg.Start(new byte[0]);
+            while (PTPublishSplashScreenDlg.GetWindow() == null)
+                Thread.Yield();
+            PTPublishSplashScreenDlg.Stop(); //das Fenster hat noch kein Handle
+            Assert.Null(PTPublishSplashScreenDlg.GetWindow());
+
+            PTPublishSplashScreenDlg.Start(new byte[0]);
             Form form = null;
             for (var i = 0; i < 100 && !(form?.IsHandleCreated ?? false); i++)
             {
