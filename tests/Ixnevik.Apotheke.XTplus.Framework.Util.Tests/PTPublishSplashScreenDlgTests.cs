@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
 using Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher;
@@ -15,7 +16,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.Tests
         public void StartShowsProductAndStopCloses()
         {
             PTPublishSplashScreenDlg.Start(new byte[0]);
-            while (PTPublishSplashScreenDlg.GetWindow() == null)
+            for (var sw = Stopwatch.StartNew(); PTPublishSplashScreenDlg.GetWindow() == null && sw.Elapsed < TimeSpan.FromSeconds(10);)
                 Thread.Yield();
             PTPublishSplashScreenDlg.Stop(); //das Fenster hat noch kein Handle
             Assert.Null(PTPublishSplashScreenDlg.GetWindow());
