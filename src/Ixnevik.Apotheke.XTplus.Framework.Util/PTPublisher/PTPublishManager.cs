@@ -39,7 +39,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
             if (!Directory.Exists(LogDir)) Directory.CreateDirectory(LogDir);
         }
 
-        public static void RepositoryCleanUpAppAllInstancesAndVersions(String appID, String appInstance, PTPublisherLoggingContext sb)
+        public static void RepositoryCleanUpAppAllInstancesAndVersions(String appID, String appInstance, PTPublisherLoggingContext logger)
         {
             //Gelockte Exe/Ordner koennen manchmal knappe Sekunden nicht geloescht werden.
             var pathForRetry = PTPublishManager.RepositoryBasePath4AppID(appID, appInstance);
@@ -56,11 +56,11 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
                 }
                 catch (Exception ex)
                 {
-                    sb.LogInfo($"Fehler beim Löschen des Verzeichnisses {pathForRetry}. Wir machen mehrere Versuche Detail={ex}");
+                    logger.LogInfo($"Fehler beim Löschen des Verzeichnisses {pathForRetry}. Wir machen mehrere Versuche Detail={ex}");
                 }
                 Thread.Sleep(100); //retry
             }
-            sb.LogInfo($"Installationsverzeichnis '{pathForRetry}' für App '{appID}' appInstance='{appInstance}' gelöscht (exists={Directory.Exists(pathForRetry)})");
+            logger.LogInfo($"Installationsverzeichnis '{pathForRetry}' für App '{appID}' appInstance='{appInstance}' gelöscht (exists={Directory.Exists(pathForRetry)})");
         }
 
 
@@ -173,25 +173,25 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher
         /// <returns></returns>
         static (string, byte[]) TryDownloadOneDescriptor(string url, PTPublisherLoggingContext logger)
         {
-            var murl = new Uri(url);
+            var uri = new Uri(url);
             try
             {
-                logger.LogInfo($"Download {PUBLISH_DESCRIPTOR_FILENAME} von {murl}");
-                byte[] task;
-                if (murl.IsFile)
+                logger.LogInfo($"Download {PUBLISH_DESCRIPTOR_FILENAME} von {uri}");
+                byte[] bytes;
+                if (uri.IsFile)
                 {
-                    task = File.ReadAllBytes(Path.Combine(murl.LocalPath, PUBLISH_DESCRIPTOR_FILENAME));
+                    bytes = File.ReadAllBytes(Path.Combine(uri.LocalPath, PUBLISH_DESCRIPTOR_FILENAME));
                 }
                 else
                 {
-                    task = _clientSmallFiles.Value.GetByteArrayAsync(murl.Append(PUBLISH_DESCRIPTOR_FILENAME)).Result;
+                    bytes = _clientSmallFiles.Value.GetByteArrayAsync(uri.Append(PUBLISH_DESCRIPTOR_FILENAME)).Result;
                 }
-                logger.LogInfo($"Download {PUBLISH_DESCRIPTOR_FILENAME} von {murl} erfolgreich");
-                return (url, task);
+                logger.LogInfo($"Download {PUBLISH_DESCRIPTOR_FILENAME} von {uri} erfolgreich");
+                return (url, bytes);
             }
             catch (Exception e)
             {
-                logger.LogInfo($"Download-Fehler {PUBLISH_DESCRIPTOR_FILENAME} von {murl} -> {e.Message}");
+                logger.LogInfo($"Download-Fehler {PUBLISH_DESCRIPTOR_FILENAME} von {uri} -> {e.Message}");
                 return (url, null);
             }
         }
