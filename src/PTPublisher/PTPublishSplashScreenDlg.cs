@@ -23,9 +23,9 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 		private Label lbStatusMessage;
 		private Label lbInfoMessage;
 		private System.Windows.Forms.Timer checkForCloseTimer;
-		private Label lbSoftwareVersion;
+		private Label lbProduct;
 		private PictureBox P1;
-		private Label lblServerFQDN;
+		private Label lbVersion;
 		private System.ComponentModel.IContainer components = null;
 
 		private PTPublishSplashScreenDlg(byte[] splashScreenBackground) {
@@ -58,8 +58,7 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 
 		public static DialogResult StartSynchron(byte[] splashScreenBackground) {
 			_splashDialog = new PTPublishSplashScreenDlg(splashScreenBackground);
-			var result = _splashDialog.ShowDialog();
-			return result;
+			return _splashDialog.ShowDialog();
 		}
 
 		void CheckTimerTick(object sender, EventArgs e) {
@@ -69,8 +68,8 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 		void RefreshGui() {
 			lbStatusMessage.Text = Status;
 			lbInfoMessage.Text = Info;
-			lblServerFQDN.Text = Version;
-			lbSoftwareVersion.Text = Product;
+			lbVersion.Text = Version;
+			lbProduct.Text = Product;
 			this.Text = Product;
 		}
 
@@ -131,9 +130,9 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 			this.lbStatusMessage = new System.Windows.Forms.Label();
 			this.lbInfoMessage = new System.Windows.Forms.Label();
 			this.checkForCloseTimer = new System.Windows.Forms.Timer(this.components);
-			this.lbSoftwareVersion = new System.Windows.Forms.Label();
+			this.lbProduct = new System.Windows.Forms.Label();
 			this.P1 = new System.Windows.Forms.PictureBox();
-			this.lblServerFQDN = new System.Windows.Forms.Label();
+			this.lbVersion = new System.Windows.Forms.Label();
 			((System.ComponentModel.ISupportInitialize)(this.P1)).BeginInit();
 			this.SuspendLayout();
 			// 
@@ -163,16 +162,16 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 			this.checkForCloseTimer.Interval = 250;
 			this.checkForCloseTimer.Tick += new System.EventHandler(this.CheckTimerTick);
 			// 
-			// lbSoftwareVersion
+			// lbProduct
 			// 
-			this.lbSoftwareVersion.BackColor = System.Drawing.Color.Transparent;
-			this.lbSoftwareVersion.Font = new System.Drawing.Font("Segoe UI", 9.25F);
-			this.lbSoftwareVersion.Location = new System.Drawing.Point(375, 205);
-			this.lbSoftwareVersion.Name = "lbSoftwareVersion";
-			this.lbSoftwareVersion.Size = new System.Drawing.Size(236, 23);
-			this.lbSoftwareVersion.TabIndex = 4;
-			this.lbSoftwareVersion.Text = "SoftwareVersion";
-			this.lbSoftwareVersion.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+			this.lbProduct.BackColor = System.Drawing.Color.Transparent;
+			this.lbProduct.Font = new System.Drawing.Font("Segoe UI", 9.25F);
+			this.lbProduct.Location = new System.Drawing.Point(375, 205);
+			this.lbProduct.Name = "lbProduct";
+			this.lbProduct.Size = new System.Drawing.Size(236, 23);
+			this.lbProduct.TabIndex = 4;
+			this.lbProduct.Text = "SoftwareVersion";
+			this.lbProduct.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			// 
 			// P1
 			// 
@@ -183,16 +182,16 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 			this.P1.TabStop = false;
 			this.P1.Visible = false;
 			// 
-			// lblServerFQDN
+			// lbVersion
 			// 
-			this.lblServerFQDN.BackColor = System.Drawing.Color.Transparent;
-			this.lblServerFQDN.Font = new System.Drawing.Font("Segoe UI", 9.25F);
-			this.lblServerFQDN.Location = new System.Drawing.Point(375, 225);
-			this.lblServerFQDN.Name = "lblServerFQDN";
-			this.lblServerFQDN.Size = new System.Drawing.Size(236, 23);
-			this.lblServerFQDN.TabIndex = 4;
-			this.lblServerFQDN.Text = "Server FQDN";
-			this.lblServerFQDN.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+			this.lbVersion.BackColor = System.Drawing.Color.Transparent;
+			this.lbVersion.Font = new System.Drawing.Font("Segoe UI", 9.25F);
+			this.lbVersion.Location = new System.Drawing.Point(375, 225);
+			this.lbVersion.Name = "lbVersion";
+			this.lbVersion.Size = new System.Drawing.Size(236, 23);
+			this.lbVersion.TabIndex = 4;
+			this.lbVersion.Text = "Server FQDN";
+			this.lbVersion.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			// 
 			// PTPublishSplashScreenDlg
 			// 
@@ -200,12 +199,12 @@ namespace Ixnevik.Apotheke.XTplus.Framework.Util.PTPublisher {
 			this.BackgroundImageLayout = System.Windows.Forms.ImageLayout.None;
 			this.ClientSize = new System.Drawing.Size(600, 373);
 			this.Controls.Add(this.P1);
-			this.Controls.Add(this.lblServerFQDN);
-			this.Controls.Add(this.lbSoftwareVersion);
+			this.Controls.Add(this.lbVersion);
+			this.Controls.Add(this.lbProduct);
 			this.Controls.Add(this.lbInfoMessage);
 			this.Controls.Add(this.lbStatusMessage);
 			this.Font = new System.Drawing.Font("Segoe UI", 9.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-			this.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(34)))), ((int)(((byte)(54)))), ((int)(((byte)(108)))));
+			this.ForeColor = System.Drawing.Color.FromArgb(34, 54, 108);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 			this.MaximizeBox = false;
 			this.Name = "PTPublishSplashScreenDlg";
